@@ -154,10 +154,10 @@ namespace Core
 
                 progressForm.SetProgress(100, "Menyiapkan instalasi...");
 
-                // BaseDirectory ends with a separator. In the robocopy line a trailing backslash
-                // just before the closing quote would be read as an escaped quote, so it is
-                // trimmed here.
-                var appDir = AppContext.BaseDirectory.TrimEnd('\\');
+                // BaseDirectory ends with the platform's separator. In the robocopy line a trailing
+                // backslash just before the closing quote would be read as an escaped quote, so it
+                // is trimmed here.
+                var appDir = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
 
                 // File lama yang tidak lagi dikirim paket baru (rename / hapus di versi baru)
                 var deleteListPath = BuildStaleFileList(workDir, appDir, srcRoot, currentExe, launchExe);
