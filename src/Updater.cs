@@ -30,8 +30,10 @@ namespace Core
         /// <summary>Bandingkan versi "2.4.3" vs "2.4.2" (mendukung format 2.4.3 & 2.4.3.0).</summary>
         public static bool IsNewerVersion(string latest, string current)
         {
+            // A missing build or revision counts as 0, so 2.4.3.0 equals 2.4.3.
+            static Version Full(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
             if (Version.TryParse(latest.Trim(), out var lv) && Version.TryParse(current.Trim(), out var cv))
-                return lv > cv;
+                return Full(lv) > Full(cv);
             // If either string does not parse as a Version, any difference counts as newer.
             return !string.Equals(latest.Trim(), current.Trim(), StringComparison.OrdinalIgnoreCase);
         }
