@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Windows.Forms;
 
 namespace Core
