@@ -109,21 +109,19 @@ namespace Core
                     }
                 }
 
+                progressForm.SetProgress(100, "Memverifikasi file...");
+                // The token only prevents the task from starting. Hashing that has already
+                // begun runs to completion.
+                var actual = await Task.Run(() =>
                 {
-                    progressForm.SetProgress(100, "Memverifikasi file...");
-                    // The token only prevents the task from starting. Hashing that has already
-                    // begun runs to completion.
-                    var actual = await Task.Run(() =>
-                    {
-                        using var fs = File.OpenRead(zipPath);
-                        using var sha = SHA256.Create();
-                        return Convert.ToHexString(sha.ComputeHash(fs));
-                    }, ct);
-                    // The expected hash is compared case-insensitively against uppercase hex,
-                    // ignoring surrounding whitespace.
-                    if (!string.Equals(actual, sha256.Trim(), StringComparison.OrdinalIgnoreCase))
-                        return "File update rusak atau tidak cocok (SHA256 berbeda).";
-                }
+                    using var fs = File.OpenRead(zipPath);
+                    using var sha = SHA256.Create();
+                    return Convert.ToHexString(sha.ComputeHash(fs));
+                }, ct);
+                // The expected hash is compared case-insensitively against uppercase hex,
+                // ignoring surrounding whitespace.
+                if (!string.Equals(actual, sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                    return "File update rusak atau tidak cocok (SHA256 berbeda).";
 
                 progressForm.SetProgress(100, "Mengekstrak file update...");
                 await Task.Run(() => ZipFile.ExtractToDirectory(zipPath, extractDir), ct);
